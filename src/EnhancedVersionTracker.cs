@@ -349,7 +349,7 @@ namespace _cyneTia
         /// </summary>
         /// <param name="installPackagePath">Path to the installation package to validate</param>
         /// <returns>A tuple with validation result and missing files list</returns>
-        public (bool IsValid, List<string> MissingFiles) ValidateFullInstallation(string installPackagePath)
+        public (bool isValid, List<string> missingFiles) ValidateFullInstallation(string installPackagePath)
         {
             // Find the latest full installation version
             VersionInfo latestFullInstall = GetLatestFullInstallVersion();

@@ -131,7 +131,8 @@ namespace _cyneTia
         /// <param name="overwrite">Whether to overwrite existing files</param>
         /// <param name="progressCallback">Callback for progress reporting</param>
         /// <param name="processDeployFiles">Whether to process .deploy files (remove extension)</param>
-        public static void CopyFiles(string sourceDir, string destDir, bool overwrite = true, Action<string, int>? progressCallback = null, bool processDeployFiles = true)
+        /// <param name="showFailureMessages">Whether a failure is reported in a message box (else only on the console)</param>
+        public static void CopyFiles(string sourceDir, string destDir, bool overwrite = true, Action<string, int>? progressCallback = null, bool processDeployFiles = true, bool showFailureMessages = true)
         {
             try
             {
@@ -183,7 +184,10 @@ namespace _cyneTia
             {
                 // A failure outside the per-file handlers, such as failing to create destDir,
                 // stops the whole copy at this point.
-                MessageBox.Show($"Error copying files: {ex.Message}", "Copy Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (showFailureMessages)
+                    MessageBox.Show($"Error copying files: {ex.Message}", "Copy Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                else
+                    Console.WriteLine($"Error copying files: {ex.Message}");
             }
         }
         

@@ -256,6 +256,7 @@ namespace _cyneTia
             lblDragDropInstall.TabIndex = 0;
             lblDragDropInstall.Text = "Drag and drop installation package here\nor click to browse";
             lblDragDropInstall.TextAlign = ContentAlignment.MiddleCenter;
+            lblDragDropInstall.Click += panelInstallDragDrop_Click;
             // 
             // chkDesktopShortcut
             // 
@@ -385,6 +386,7 @@ namespace _cyneTia
             lblDragDropUpdate.TabIndex = 0;
             lblDragDropUpdate.Text = "Drag and drop update package here\nor click to browse";
             lblDragDropUpdate.TextAlign = ContentAlignment.MiddleCenter;
+            lblDragDropUpdate.Click += panelUpdateDragDrop_Click;
             // 
             // btnUpdate
             // 

@@ -52,7 +52,10 @@ namespace _cyneTia
             }
             
             InitializeComponent();
-            ApplyCustomFonts(this);
+            // Mono's libgdiplus cannot measure fonts from a PrivateFontCollection, so text boxes,
+            // combo boxes and tabs given one throw; there the designer fonts stay.
+            if (Type.GetType("Mono.Runtime") == null)
+                ApplyCustomFonts(this);
             UpdateWindowTitle();
             
             // Set up global exception handler to catch all unhandled exceptions
@@ -443,7 +446,7 @@ namespace _cyneTia
             {
                 if (_isInstalled && _installerService != null)
                 {
-                    var versions = _installerService.GetValidBackupVersions(showPreReverts: true);
+                    var versions = _installerService.GetValidBackupVersions(includePreRevert: true);
                     foreach (var kvp in versions)
                     {
                         string folderName = kvp.Key;
@@ -1022,8 +1025,7 @@ namespace _cyneTia
                 _destinationPath = txtInstallLocation.Text;
 
                 // This is a prefix check, so subfolders of Program Files are refused too.
-                if (_destinationPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), StringComparison.OrdinalIgnoreCase) ||
-                    _destinationPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase))
+                if (IsInProgramFiles(_destinationPath))
                 {
                     MessageBox.Show("You do not have permission to install to this folder without administrator rights. Please choose a different folder (e.g., your Local App Data).", "Access Denied", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
@@ -1824,6 +1826,17 @@ namespace _cyneTia
             return name;
         }
 
+        /// <summary>
+        /// True when the path lies in a Program Files folder. A folder the system does not name
+        /// (Mono returns "" for both) refuses nothing, since every path starts with "".
+        /// </summary>
+        private static bool IsInProgramFiles(string path)
+        {
+            return new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }
+                .Select(Environment.GetFolderPath)
+                .Any(folder => !string.IsNullOrEmpty(folder) && path.StartsWith(folder, StringComparison.OrdinalIgnoreCase));
+        }
+
         private bool SelectLocalPackage()
         {
             // Yes picks a zip, No picks a folder, and Cancel aborts. Closing either picker without
@@ -1928,8 +1941,7 @@ namespace _cyneTia
 
                 _destinationPath = txtInstallLocation.Text;
 
-                if (_destinationPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), StringComparison.OrdinalIgnoreCase) ||
-                    _destinationPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase))
+                if (IsInProgramFiles(_destinationPath))
                 {
                     MessageBox.Show("You do not have permission to install to this folder without administrator rights. Please choose a different folder.", "Access Denied", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
@@ -2126,7 +2138,7 @@ namespace _cyneTia
                 }
 
                 // Validate signature before proceeding
-                var validation = SignatureValidator.ValidateSignature(newSmPath, requireGardaNiaSignature: true);
+                var validation = SignatureValidator.ValidateSignature(newSmPath, requireGardaNia: true);
                 // The package exe must pass validation and also carry the required signature. If
                 // either check fails, the regular product update still goes ahead.
                 if (!validation.IsValid || !validation.IsGardaNiaSigned)

@@ -568,7 +568,9 @@ namespace _cyneTia
                 {
                     UpdateProgress("Creating backup of current installation...", 25);
                     Log("Backing up current version...", LogLevel.Info);
-                    string backupPath = Path.Combine(Path.Combine(_installPath, "Backups"), $"{_currentVersion}_{DateTime.Now:yyyyMMdd_HHmmss}");
+                    // Named after the installed version: _currentVersion already holds the package's.
+                    string installedVersion = VersionManager.DetectInstalledVersion(_installPath, _isOnlineMode);
+                    string backupPath = Path.Combine(Path.Combine(_installPath, "Backups"), $"{installedVersion}_{DateTime.Now:yyyyMMdd_HHmmss}");
                     Log($"Backup location: {backupPath}", LogLevel.Detail);
                     FileUtility.CreateBackup(_installPath, backupPath, null);
                     Log("Backup created successfully.", LogLevel.Success);
@@ -1006,6 +1008,8 @@ namespace _cyneTia
                 Log($"Backup location: {backupFolderPath}", LogLevel.Detail);
                 
                 var filesToBackUp = filesToUpdate.Where(p => GetPathWithin(_installPath, p) != null).ToList();
+                // The update rewrites the version history, so a revert must restore it too.
+                filesToBackUp.Add("version_history.xml");
                 FileUtility.CreateBackup(_installPath, backupFolderPath, filesToBackUp);
                 Log("Backup created successfully.", LogLevel.Success);
 

@@ -427,8 +427,7 @@ namespace _cyneTia
             // Set preserve profiles checkbox default state
             chkPreserveProfiles.Checked = true;
             // Checked is reset to true each time this panel is shown. The box is then hidden when
-            // no profiles were detected, and PerformCleanupAsync reads that hidden state as "do
-            // not preserve".
+            // no profiles were detected, and PerformCleanupAsync then reads "do not preserve".
             chkPreserveProfiles.Visible = _detectionResult?.HasUserProfiles ?? false;
 
             // Hide shortcut options until cleanup is complete
@@ -501,10 +500,10 @@ namespace _cyneTia
         {
             try
             {
-                // The preserve flag counts only while the checkbox is visible. When no user
-                // profiles were detected it is hidden, and preserveProfiles is false even though
-                // Checked was set to true.
-                bool preserveProfiles = chkPreserveProfiles.Visible && chkPreserveProfiles.Checked;
+                // The preserve flag counts only when user profiles were detected, the case in which
+                // the checkbox was shown; otherwise preserveProfiles is false even though Checked
+                // was set to true. (The progress panel has hidden the checkbox by now.)
+                bool preserveProfiles = (_detectionResult?.HasUserProfiles ?? false) && chkPreserveProfiles.Checked;
                 bool result = await _cleanupService.PerformCleanupAsync(preserveProfiles);
 
                 if (result)
