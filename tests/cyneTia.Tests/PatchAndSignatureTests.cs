@@ -51,7 +51,7 @@ public class PatchAndSignatureTests
         var result = PatchApplier.ApplyPatch(target, TestSupport.DataPath("app.dat"), target + ".out");
 
         Assert.False(result.Success);
-        Assert.Contains("BSDIFF40", result.ErrorMessage);
+        Assert.StartsWith("Patch application failed", result.ErrorMessage);
         Assert.False(File.Exists(target + ".out"));
     }
 
