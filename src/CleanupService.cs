@@ -16,7 +16,6 @@ public class CleanupService
         public string Type { get; set; }
         public string Name { get; set; }
         public string Description { get; set; }
-        public string Path { get; set; }
         public bool IsOnline { get; set; }
     }
 
@@ -49,7 +48,7 @@ public class CleanupService
                 string folder = AppPaths.GetProductDataFolder(isOnline);
                 if (Directory.Exists(folder) && Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Length > 0)
                 {
-                    result.Items.Add(new DetectedItem { Type = "Folder", Name = productName, Description = folder, Path = folder, IsOnline = isOnline });
+                    result.Items.Add(new DetectedItem { Type = "Folder", Name = productName, Description = folder, IsOnline = isOnline });
                     // Profiles is the user data that UninstallApplication also keeps apart.
                     result.HasUserProfiles |= Directory.Exists(Path.Combine(folder, "Profiles"));
                 }
@@ -62,7 +61,7 @@ public class CleanupService
                 };
                 foreach (string shortcut in shortcuts.Where(File.Exists))
                 {
-                    result.Items.Add(new DetectedItem { Type = "Shortcut", Name = productName, Description = shortcut, Path = shortcut, IsOnline = isOnline });
+                    result.Items.Add(new DetectedItem { Type = "Shortcut", Name = productName, Description = shortcut, IsOnline = isOnline });
                 }
             }
 
@@ -93,13 +92,13 @@ public class CleanupService
                 bool removed;
                 if (item.Type == "Folder")
                 {
-                    removed = RemoveProductFolder(item.Path, preserveProfiles);
+                    removed = RemoveProductFolder(item.Description, preserveProfiles);
                     VersionManager.UnregisterApplication(false, item.IsOnline);
                 }
                 else
                 {
                     ShortcutManager.DeleteAllShortcuts(item.Name);
-                    removed = !File.Exists(item.Path);
+                    removed = !File.Exists(item.Description);
                 }
 
                 OnLogMessage?.Invoke((removed ? "Removed " : "Could not remove ") + $"{item.Type.ToLowerInvariant()}: {item.Description}");
