@@ -33,6 +33,9 @@ namespace _cyneTia
                             continue;
                             
                         string relativePath = GetRelativePath(filePath, sourcePath);
+                        // Skip Backups folders, as copying, counting and backing up do
+                        if (Path.GetDirectoryName(relativePath).Split(Path.DirectorySeparatorChar).Contains("Backups", StringComparer.OrdinalIgnoreCase))
+                            continue;
                         files.Add(relativePath);
                     }
                 }

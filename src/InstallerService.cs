@@ -703,11 +703,8 @@ namespace _cyneTia
                     return false;
                 }
 
-                // Ensure version tracker is initialized
-                if (_versionTracker == null)
-                {
-                    InitializeVersionTracker();
-                }
+                // Start from the version history on disk, so a refused update leaves nothing behind
+                InitializeVersionTracker();
 
                 UpdateProgress("Preparing to update...", 10);
                 

@@ -79,6 +79,16 @@ public class InstallerServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Reinstall_DoesNotRecordTheBackupAsRequiredFiles()
+    {
+        await Install(TestSupport.MakePackageFolder("2.0.0.0"));
+        await Install(TestSupport.MakePackageFolder("2.1.0.0"));
+
+        var (_, missingFiles) = new EnhancedVersionTracker(_installDir).ValidateFullInstallation(TestSupport.MakePackageFolder("2.1.0.0", "version_history.xml"));
+        Assert.Empty(missingFiles);
+    }
+
+    [Fact]
     public async Task Update_AppliesThePackagesPatch_AndRevertingItRestoresTheEarlierVersion()
     {
         var service = await Install(TestSupport.MakePackageFolder("2.0.0.0"));
@@ -105,5 +115,25 @@ public class InstallerServiceTests : IDisposable
         Assert.True(await service.RevertToVersion(backup.Key));
         Assert.Equal("2.0.0.0", VersionManager.DetectInstalledVersion(_installDir, true));
         Assert.True(HashValidator.VerifyFileHash(Path.Combine(_installDir, "app.dat"), manifest.Files[0].Patch.GetBaseHashWithoutPrefix()));
+    }
+
+    [Fact]
+    public async Task Update_RefusedForItsPath_LeavesNothingForTheNextUpdate()
+    {
+        var service = await Install(TestSupport.MakePackageFolder("2.0.0.0"));
+        File.Copy(TestSupport.DataPath("app.dat"), Path.Combine(_installDir, "app.dat"));
+        service.SetCurrentVersion("2.0.0.0");
+        string refused = TestSupport.MakePackageFolder("3.0.0.0");
+        File.WriteAllText(Path.Combine(refused, "version_history.xml"), "<VersionHistory><Versions><VersionInfo><Version>3.0.0.0</Version>" +
+            "<RequiredVersions><string>2.5.0.0</string></RequiredVersions></VersionInfo></Versions></VersionHistory>");
+
+        TestSupport.OnUiThread(async () =>
+        {
+            using var answerer = new TestSupport.MessageBoxAnswerer("Yes", "OK");
+            Assert.False(await service.UpdateApplication(refused));
+            Assert.True(await service.UpdateApplication(TestSupport.DataPath("update")));
+        });
+
+        Assert.Equal("2.1.0.0", VersionManager.DetectInstalledVersion(_installDir, true));
     }
 }
