@@ -2498,9 +2498,13 @@ namespace _cyneTia
 
                 if (result == DialogResult.Yes)
                 {
-                    _isOnlineProduct = packageIsOnline;
-                    cmbProductSelector.SelectedIndex = _isOnlineProduct ? 0 : 1;
-                    SwitchToProduct(_isOnlineProduct);
+                    // The selector's handler saves the outgoing product, sets the mode and switches,
+                    // which drops any package; the one given here is then kept.
+                    bool isUpdateSource = txtUpdateSource.Text == filePath;
+                    cmbProductSelector.SelectedIndex = packageIsOnline ? 0 : 1;
+                    _packagePath = filePath;
+                    if (isUpdateSource)
+                        txtUpdateSource.Text = filePath;
                 }
             }
         }

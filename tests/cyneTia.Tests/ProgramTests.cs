@@ -76,4 +76,29 @@ public class ProgramTests
             TestSupport.DeleteConfig();
         }
     }
+
+    [Fact]
+    public void PackageOfTheOtherProduct_SwitchesAndSavesTheMode_AndKeepsThePackage()
+    {
+        TestSupport.FreshConfig().SetOnlineMode();
+        try
+        {
+            string ghostPackage = TestSupport.ZipFolder(TestSupport.MakePackageFolder("3.1.0.0"), "valtaLinGhost_3.1.0.0_update.zip");
+            string updateSource = TestSupport.OnUiThread(() =>
+            {
+                using var answerer = new TestSupport.MessageBoxAnswerer("Yes");
+                using var form = new Form1(new[] { ghostPackage });
+                form.Show();
+                Application.DoEvents();
+                return form.Controls.Find("txtUpdateSource", true)[0].Text;
+            });
+
+            Assert.Equal(ghostPackage, updateSource);
+            Assert.True(new ConfigManager().IsOfflineMode);
+        }
+        finally
+        {
+            TestSupport.DeleteConfig();
+        }
+    }
 }
