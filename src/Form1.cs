@@ -1188,7 +1188,8 @@ namespace _cyneTia
                     string productName = _configManager.ProductName ?? "valtaLin";
                     MessageBox.Show($"{productName} has been successfully updated to v{_currentVersion}.", "Update Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
-                    if (MessageBox.Show($"Would you like to restart {productName} now?", "Restart Application", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                    // "--launch-after-update" starts the product without asking.
+                    if (_launchAfterUpdate || MessageBox.Show($"Would you like to restart {productName} now?", "Restart Application", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
                         _installerService.LaunchApplication();
                     }

@@ -73,7 +73,8 @@ internal static class Program
 
         // Second half of a self-update: this is the new manager, started from a temp folder by
         // Form1.PerformSmSelfUpdate. It replaces the installed manager and starts it again, so the
-        // update resumes beside that manager's own settings.
+        // update resumes beside that manager's own settings. The temp copy is only a bridge: the
+        // installed manager is started even when the replace failed, and no window opens here.
         if (!string.IsNullOrEmpty(Options.UpdateFrom))
         {
             // Only cyneTia.exe was copied to the temp folder; its libraries stay beside the
@@ -84,18 +85,18 @@ internal static class Program
                 return File.Exists(library) ? Assembly.LoadFrom(library) : null;
             };
 
-            if (ReplaceOldExecutable(Options.UpdateFrom, Options.WaitForPid))
+            ReplaceOldExecutable(Options.UpdateFrom, Options.WaitForPid);
+            try
             {
-                try
-                {
-                    Process.Start(new ProcessStartInfo(Options.UpdateFrom, BuildResumeArguments(Options)) { UseShellExecute = false });
-                    return;
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine($"Could not start the updated Software Manager: {ex.Message}");
-                }
+                Process.Start(new ProcessStartInfo(Options.UpdateFrom, BuildResumeArguments(Options)) { UseShellExecute = false });
             }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Could not start the Software Manager: {ex.Message}");
+                MessageBox.Show($"Could not start the Software Manager ({Options.UpdateFrom}): {ex.Message}\n\n" +
+                                "The update was not applied.", "Update Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            return;
         }
 
         Application.EnableVisualStyles();
