@@ -95,9 +95,9 @@ namespace _cyneTia
             
             try
             {
-                // FileMode.Open with the default access opens the file for read and write. It
+                // The file is opened for reading only, so a read-only history loads too. It
                 // fails if another process holds the file open for writing.
-                using (FileStream fs = new FileStream(_versionFilePath, FileMode.Open))
+                using (FileStream fs = new FileStream(_versionFilePath, FileMode.Open, FileAccess.Read))
                 {
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.Load(fs);
@@ -212,6 +212,9 @@ namespace _cyneTia
                     // This is a difference update type
                     versionInfo.InstallationType = "Update";
                 }
+                
+                // A version that does not parse throws here, before the history is changed
+                Version.Parse(version);
                 
                 // Remove any existing version with the same number (if updating)
                 _versionHistory.Versions.RemoveAll(v => v.Version == version);

@@ -135,7 +135,8 @@ namespace _cyneTia
         /// <param name="progressCallback">Callback for progress reporting</param>
         /// <param name="processDeployFiles">Whether to process .deploy files (remove extension)</param>
         /// <param name="showFailureMessages">Whether a failure is reported in a message box (else only on the console)</param>
-        public static void CopyFiles(string sourceDir, string destDir, bool overwrite = true, Action<string, int>? progressCallback = null, bool processDeployFiles = true, bool showFailureMessages = true)
+        /// <returns>False when a file or folder could not be copied</returns>
+        public static bool CopyFiles(string sourceDir, string destDir, bool overwrite = true, Action<string, int>? progressCallback = null, bool processDeployFiles = true, bool showFailureMessages = true)
         {
             try
             {
@@ -181,7 +182,7 @@ namespace _cyneTia
                 int copiedFiles = 0;
                 
                 // Copy all files and directories recursively
-                CopyFilesRecursive(sourceDir, destDir, ref copiedFiles, totalFiles, overwrite, progressCallback, processDeployFiles, useLongPaths);
+                return CopyFilesRecursive(sourceDir, destDir, ref copiedFiles, totalFiles, overwrite, progressCallback, processDeployFiles, useLongPaths);
             }
             catch (Exception ex)
             {
@@ -191,20 +192,22 @@ namespace _cyneTia
                     MessageBox.Show($"Error copying files: {ex.Message}", "Copy Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else
                     Console.WriteLine($"Error copying files: {ex.Message}");
+                return false;
             }
         }
         
         /// <summary>
         /// Copies one folder level and then recurses. Errors on one file or one subfolder are
-        /// logged and skipped, so one bad entry does not stop the rest.
+        /// logged and skipped, so one bad entry does not stop the rest; the result is then false.
         /// </summary>
-        private static void CopyFilesRecursive(string sourceDir, string destDir, ref int copiedFiles, int totalFiles, bool overwrite, Action<string, int>? progressCallback, bool processDeployFiles, bool useLongPaths = false)
+        private static bool CopyFilesRecursive(string sourceDir, string destDir, ref int copiedFiles, int totalFiles, bool overwrite, Action<string, int>? progressCallback, bool processDeployFiles, bool useLongPaths = false)
         {
             // Ensure destination directory exists
             if (!Directory.Exists(destDir))
             {
                 Directory.CreateDirectory(destDir);
             }
+            bool allCopied = true;
             
             // Copy all files in the current directory
             foreach (string filePath in Directory.GetFiles(sourceDir))
@@ -241,11 +244,16 @@ namespace _cyneTia
                     // Try copying the file with retries, with expanded error handling
                     try
                     {
-                        // A false result is only logged, and the file still counts toward progress
-                        // below.
-                        if (!SafeCopyFile(filePath, destFilePath))
+                        // A false result is logged and makes the result false, and the file still
+                        // counts toward progress below. Without overwrite an existing file is kept.
+                        if (!overwrite && File.Exists(destFilePath))
+                        {
+                            Console.WriteLine($"Keeping existing {fileName}");
+                        }
+                        else if (!SafeCopyFile(filePath, destFilePath))
                         {
                             Console.WriteLine($"Warning: Could not copy {fileName}, continuing with other files");
+                            allCopied = false;
                         }
                     }
                     catch (PathTooLongException)
@@ -286,6 +294,7 @@ namespace _cyneTia
                 catch (Exception ex)
                 {
                     Console.WriteLine($"Error copying file {filePath}: {ex.Message}");
+                    allCopied = false;
                     // Continue with other files
                 }
             }
@@ -313,14 +322,17 @@ namespace _cyneTia
                         Console.WriteLine($"Directory: {destSubDir}");
                     }
                     
-                    CopyFilesRecursive(dirPath, destSubDir, ref copiedFiles, totalFiles, overwrite, progressCallback, processDeployFiles, useLongPaths);
+                    if (!CopyFilesRecursive(dirPath, destSubDir, ref copiedFiles, totalFiles, overwrite, progressCallback, processDeployFiles, useLongPaths))
+                        allCopied = false;
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine($"Error processing directory {dirPath}: {ex.Message}");
+                    allCopied = false;
                     // Continue with other directories
                 }
             }
+            return allCopied;
         }
         
         /// <summary>
@@ -414,8 +426,10 @@ namespace _cyneTia
                 }
                 else
                 {
-                    // Backup entire directory (excluding Backups folder)
-                    CopyFiles(sourcePath, backupPath, true, null, true);
+                    // Backup entire directory (excluding Backups folder); a file that could not be
+                    // copied fails the backup
+                    if (!CopyFiles(sourcePath, backupPath, true, null, true))
+                        throw new IOException("Some files could not be copied.");
                 }
                 
                 return true;

@@ -62,6 +62,12 @@ namespace _cyneTia
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing)
+            {
+                // The font collection reads the font memory until it is disposed
+                _privateFontCollection?.Dispose();
+                _fontMemory.ForEach(System.Runtime.InteropServices.Marshal.FreeCoTaskMem);
+            }
         }
 
         #region Windows Form Designer generated code

@@ -24,6 +24,7 @@ namespace _cyneTia
         private bool _suppressProductSelectorEvents = false;
         private bool _isOnlineProduct = true;  // Tracks current product mode (true=Online, false=Offline)
         private PrivateFontCollection _privateFontCollection;
+        private readonly List<IntPtr> _fontMemory = new List<IntPtr>();
         private string _pendingUpdateUrl = null;
         private string _pendingContinueInstall = null;
         private bool _autoUpdate = false;
@@ -1386,8 +1387,9 @@ namespace _cyneTia
         {
             btnInstall.Enabled = enabled;
             btnUpdate.Enabled = enabled;
-            btnRevert.Enabled = enabled;
-            btnDeleteBackup.Enabled = enabled;
+            // Revert and delete stay disabled while only the "No backups available" placeholder shows.
+            btnRevert.Enabled = enabled && _availableVersions.Count > 0;
+            btnDeleteBackup.Enabled = enabled && _availableVersions.Count > 0;
             btnUninstall.Enabled = enabled;
             btnBrowseInstallLocation.Enabled = enabled;
             btnBrowseUpdateSource.Enabled = enabled;
@@ -2246,13 +2248,13 @@ namespace _cyneTia
                 // Build arguments for new SM
                 var args = new List<string>
                 {
-                    $"--update-from \"{currentSmPath}\"",
+                    $"--update-from {CommandLineOptions.Quote(currentSmPath)}",
                     $"--wait-for-pid {currentPid}",
-                    $"--continue-install \"{packagePath}\""
+                    $"--continue-install {CommandLineOptions.Quote(packagePath)}"
                 };
 
                 if (!string.IsNullOrEmpty(_destinationPath))
-                    args.Add($"--install-path \"{_destinationPath}\"");
+                    args.Add($"--install-path {CommandLineOptions.Quote(_destinationPath)}");
 
                 // "--offline" makes the resumed instance pick the offline product before it
                 // continues, because the package type must match the mode.
@@ -2372,8 +2374,10 @@ namespace _cyneTia
                                         // The font is registered with GDI as well as with the
                                         // collection.
                                         AddFontMemResourceEx(fontPtr, (uint)fontData.Length, IntPtr.Zero, ref dummy);
+                                        // The collection reads the block while it is in use, so
+                                        // the block is freed in Dispose.
                                         _privateFontCollection.AddMemoryFont(fontPtr, fontData.Length);
-                                        Marshal.FreeCoTaskMem(fontPtr);
+                                        _fontMemory.Add(fontPtr);
                                     }
                                 }
                             }

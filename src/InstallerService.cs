@@ -192,6 +192,10 @@ namespace _cyneTia
         {
             List<KeyValuePair<string, string>> validBackups = new List<KeyValuePair<string, string>>();
             
+            // Versions from the legacy Application Files folder have no backup folder to list
+            if (!Directory.Exists(Path.Combine(_installPath, "Backups")))
+                return validBackups;
+            
             foreach (var version in GetAvailableBackupVersions())
             {
                 foreach (var folder in Directory.GetDirectories(Path.Combine(_installPath, "Backups")))
@@ -233,10 +237,11 @@ namespace _cyneTia
                                 else if (isPreRevert)
                                 {
                                     // Handle old format pre-revert (backward compatibility)
-                                    int preRevertIndex = versionPart.IndexOf("_prerevert_");
+                                    // versionPart starts after the version's underscore
+                                    int preRevertIndex = versionPart.IndexOf("prerevert_");
                                     if (preRevertIndex >= 0)
                                     {
-                                        versionPart = versionPart.Substring(preRevertIndex + 11); // Length of "_prerevert_"
+                                        versionPart = versionPart.Substring(preRevertIndex + 10); // Length of "prerevert_"
                                     }
                                 }
                                 
@@ -564,15 +569,19 @@ namespace _cyneTia
                 }
 
                 // Store a backup if this is a reinstall.
+                // The installed version names it: _currentVersion already holds the package's.
+                string installedVersion = isReinstall ? VersionManager.DetectInstalledVersion(_installPath, _isOnlineMode) : null;
                 if (isReinstall)
                 {
                     UpdateProgress("Creating backup of current installation...", 25);
                     Log("Backing up current version...", LogLevel.Info);
-                    // Named after the installed version: _currentVersion already holds the package's.
-                    string installedVersion = VersionManager.DetectInstalledVersion(_installPath, _isOnlineMode);
                     string backupPath = Path.Combine(Path.Combine(_installPath, "Backups"), $"{installedVersion}_{DateTime.Now:yyyyMMdd_HHmmss}");
                     Log($"Backup location: {backupPath}", LogLevel.Detail);
-                    FileUtility.CreateBackup(_installPath, backupPath, null);
+                    if (!FileUtility.CreateBackup(_installPath, backupPath, null))
+                    {
+                        Log("Backup failed; the installation was stopped.", LogLevel.Error);
+                        return false;
+                    }
                     Log("Backup created successfully.", LogLevel.Success);
                 }
 
@@ -661,12 +670,12 @@ namespace _cyneTia
                     var fileList = FileUtility.GetFilesInDirectory(_installPath);
                     string installType = isReinstall ? "Reinstallation" : "Full installation";
                     
-                    // We'll include the current version in the list for reinstall as "based on self"
-                    // This ensures the version tracker knows this is based on the previous version
+                    // A reinstall lists the version it replaced, so the version tracker knows this is
+                    // based on the previous version
                     List<string> basedOn = null;
                     if (isReinstall)
                     {
-                        basedOn = new List<string> { _currentVersion };
+                        basedOn = new List<string> { installedVersion };
                     }
                     
                     _versionTracker.AddVersion(_currentVersion, fileList, installType, basedOn);
@@ -736,6 +745,7 @@ namespace _cyneTia
                 // Look for version_history.xml and extract version details into memory rather than modifying the actual file
                 EnhancedVersionTracker packageTracker = null;
                 string tempExtractedDir = null;
+                string packageDir = null;
                 
                 try
                 {
@@ -745,6 +755,7 @@ namespace _cyneTia
                         // Extract the zip to a temporary location
                         var (extractTempDir, extractedDir) = FileUtility.ExtractZipToTempDir(updatePackagePath);
                         tempExtractedDir = extractTempDir;
+                        packageDir = extractedDir;
                         
                         if (!string.IsNullOrEmpty(extractedDir))
                         {
@@ -754,7 +765,18 @@ namespace _cyneTia
                     else if (Directory.Exists(updatePackagePath))
                     {
                         // It's a direct folder
+                        packageDir = updatePackagePath;
                             packageTracker = new EnhancedVersionTracker(updatePackagePath);
+                    }
+                    
+                    // Verify code signatures, as the installation does: a GardaNia file that is not
+                    // properly signed blocks the update
+                    if (packageDir != null && !SignatureValidator.ValidateDirectory(packageDir, true).allValid)
+                    {
+                        Log("Update blocked due to signature issues.", LogLevel.Error);
+                        MessageBox.Show("Code signature validation failed: a GardaNia file in this package is not properly signed.\n\n" +
+                            "Please download an official signed package.", "Signature Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return false;
                     }
                     
                     // If we found version info in the package, merge it into our version tracker
@@ -1007,7 +1029,11 @@ namespace _cyneTia
                 var filesToBackUp = filesToUpdate.Where(p => GetPathWithin(_installPath, p) != null).ToList();
                 // The update rewrites the version history, so a revert must restore it too.
                 filesToBackUp.Add("version_history.xml");
-                FileUtility.CreateBackup(_installPath, backupFolderPath, filesToBackUp);
+                if (!FileUtility.CreateBackup(_installPath, backupFolderPath, filesToBackUp))
+                {
+                    Log("Backup failed; the update was stopped.", LogLevel.Error);
+                    return false;
+                }
                 Log("Backup created successfully.", LogLevel.Success);
 
                 // Prepare update source (dir or extracted zip)
@@ -1288,7 +1314,11 @@ namespace _cyneTia
                 string currentBackupPath = Path.Combine(backupDir, $"{_currentVersion}_PR_{DateTime.Now:yyyyMMdd_HHmm}");
                 Directory.CreateDirectory(currentBackupPath);
                 Log("[DIAG] Starting backup Task.Run...", LogLevel.Detail);
-                await Task.Run(() => FileUtility.CreateBackup(_installPath, currentBackupPath, null));
+                if (!await Task.Run(() => FileUtility.CreateBackup(_installPath, currentBackupPath, null)))
+                {
+                    UpdateProgress("Revert failed.", 0);
+                    return false;
+                }
                 Log("[DIAG] Backup completed", LogLevel.Detail);
 
                 // Revert to the selected version
@@ -1843,6 +1873,10 @@ namespace _cyneTia
                 {
                     Console.WriteLine($"Failed to close process: {ex.Message}");
                 }
+                finally
+                {
+                    process.Dispose();
+                }
             }
         }
 
@@ -1902,7 +1936,8 @@ namespace _cyneTia
                 string backupFolderPath = Path.Combine(backupDir, $"{_currentVersion}_{DateTime.Now:yyyyMMdd_HHmmss}");
 
                 var filesToBackup = manifest.Files.Where(f => !f.Delete && GetPathWithin(_installPath, f.Path) != null).Select(f => f.Path).ToList();
-                FileUtility.CreateBackup(_installPath, backupFolderPath, filesToBackup);
+                if (!FileUtility.CreateBackup(_installPath, backupFolderPath, filesToBackup))
+                    return false;
 
                 int totalFiles = manifest.Files.Count;
                 int processedFiles = 0;

@@ -155,6 +155,14 @@ public class PatchApplier
         catch (Exception ex)
         {
             result.ErrorMessage = $"In-place patch failed: {ex.Message}";
+            // Put the original back if it was moved aside, and drop the patched copy
+            try
+            {
+                if (!File.Exists(targetFilePath) && File.Exists(targetFilePath + ".backup"))
+                    File.Move(targetFilePath + ".backup", targetFilePath);
+                File.Delete(targetFilePath + ".patched");
+            }
+            catch { }
             return result;
         }
     }

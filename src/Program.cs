@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace _cyneTia;
 
@@ -54,6 +55,12 @@ public class CommandLineOptions
         }
         return options;
     }
+
+    /// <summary>
+    /// Quotes an option's value for a command line. Backslashes at its end are doubled, so that
+    /// a folder such as "C:\apps\" does not escape the closing quote.
+    /// </summary>
+    public static string Quote(string value) => "\"" + Regex.Replace(value, @"(\\+)$", "$1$1") + "\"";
 }
 
 internal static class Program
@@ -156,9 +163,9 @@ internal static class Program
     {
         var args = new List<string>();
         if (!string.IsNullOrEmpty(options.ContinueInstall))
-            args.Add($"--continue-install \"{options.ContinueInstall}\"");
+            args.Add($"--continue-install {CommandLineOptions.Quote(options.ContinueInstall)}");
         if (!string.IsNullOrEmpty(options.InstallPath))
-            args.Add($"--install-path \"{options.InstallPath}\"");
+            args.Add($"--install-path {CommandLineOptions.Quote(options.InstallPath)}");
         if (options.Offline)
             args.Add("--offline");
         return string.Join(" ", args);

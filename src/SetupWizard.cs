@@ -13,6 +13,7 @@ namespace _cyneTia
     {
         private readonly ConfigManager _configManager;
         private PrivateFontCollection _privateFontCollection;
+        private readonly List<IntPtr> _fontMemory = new List<IntPtr>();
         private CleanupService _cleanupService;
         private CleanupService.DetectionResult _detectionResult;
 
@@ -192,12 +193,12 @@ namespace _cyneTia
 
                                     uint dummy = 0;
                                     // The font is registered with GDI and also added to the
-                                    // collection. The block is freed right after, on the
-                                    // assumption that both calls have already copied the bytes.
+                                    // collection. The collection reads the block while it is in
+                                    // use, so the block is freed in Dispose.
                                     // The count written to dummy is not used.
                                     AddFontMemResourceEx(fontPtr, (uint)fontData.Length, IntPtr.Zero, ref dummy);
                                     _privateFontCollection.AddMemoryFont(fontPtr, fontData.Length);
-                                    Marshal.FreeCoTaskMem(fontPtr);
+                                    _fontMemory.Add(fontPtr);
                                 }
                             }
                         }
@@ -574,6 +575,12 @@ namespace _cyneTia
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing)
+            {
+                // The font collection reads the font memory until it is disposed
+                _privateFontCollection?.Dispose();
+                _fontMemory.ForEach(Marshal.FreeCoTaskMem);
+            }
         }
 
         private void InitializeComponent()

@@ -561,7 +561,7 @@ namespace _cyneTia
                         try 
                         {
                             // Try using cmd del as fallback
-                            var process = new System.Diagnostics.Process();
+                            using var process = new System.Diagnostics.Process();
                             process.StartInfo.FileName = "cmd.exe";
                             process.StartInfo.Arguments = $"/c del /F /Q \"{fullPath}\"";
                             process.StartInfo.UseShellExecute = false;

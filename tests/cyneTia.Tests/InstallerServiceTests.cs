@@ -65,6 +65,8 @@ public class InstallerServiceTests : IDisposable
         await Install(TestSupport.MakePackageFolder("2.0.0.0"));
         var service = await Install(TestSupport.MakePackageFolder("2.1.0.0"));
         Assert.Equal("2.1.0.0", VersionManager.DetectInstalledVersion(_installDir, true));
+        // The reinstall's history entry is based on the version it replaced.
+        Assert.Equal(new[] { "2.0.0.0" }, new EnhancedVersionTracker(_installDir)._versionHistory.Versions.Single(v => v.Version == "2.1.0.0").RequiredVersions);
 
         var backup = Assert.Single(service.GetValidBackupVersions(includePreRevert: false));
         Assert.StartsWith("2.0.0.0_", backup.Key);
@@ -76,6 +78,38 @@ public class InstallerServiceTests : IDisposable
         Assert.Equal("product 2.0.0.0", File.ReadAllText(Path.Combine(_installDir, "valtaLinSoftware.exe")));
         Assert.Equal("2.0.0.0", UninstallDisplayVersion());
         Assert.Contains(service.GetValidBackupVersions(includePreRevert: true), b => b.Key.StartsWith("2.1.0.0_PR_"));
+    }
+
+    [Fact]
+    public async Task Reinstall_StopsWhenTheBackupCannotBeMade()
+    {
+        await Install(TestSupport.MakePackageFolder("2.0.0.0", "readme.txt"));
+        var service = new InstallerService(_installDir, "valtaLinSoftware.exe");
+        service.SetCurrentVersion("2.0.0.0");
+        string package = TestSupport.MakePackageFolder("2.1.0.0", "readme.txt");
+
+        // A file that another program holds open can't be copied into the backup.
+        using (new FileStream(Path.Combine(_installDir, "readme.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.False(TestSupport.OnUiThread(async () =>
+            {
+                using var answerer = new TestSupport.MessageBoxAnswerer("OK");
+                return await service.InstallApplication(package, false, false);
+            }).Result);
+        }
+
+        Assert.Equal("2.0.0.0", VersionManager.DetectInstalledVersion(_installDir, true));
+        Assert.Equal("product 2.0.0.0", File.ReadAllText(Path.Combine(_installDir, "valtaLinSoftware.exe")));
+    }
+
+    [Fact]
+    public void BackupList_IsEmpty_WhenOnlyTheLegacyApplicationFilesFolderHoldsVersions()
+    {
+        Directory.CreateDirectory(Path.Combine(_installDir, "Application Files", "valtaLinGhost_1_3_0_0"));
+        var service = new InstallerService(_installDir, "valtaLinSoftware.exe");
+
+        Assert.Equal(new[] { "1.3.0.0" }, service.GetAvailableBackupVersions());
+        Assert.Empty(service.GetValidBackupVersions());
     }
 
     [Fact]
@@ -115,6 +149,30 @@ public class InstallerServiceTests : IDisposable
         Assert.True(await service.RevertToVersion(backup.Key));
         Assert.Equal("2.0.0.0", VersionManager.DetectInstalledVersion(_installDir, true));
         Assert.True(HashValidator.VerifyFileHash(Path.Combine(_installDir, "app.dat"), manifest.Files[0].Patch.GetBaseHashWithoutPrefix()));
+    }
+
+    [Fact]
+    public async Task Update_RefusesAPackageWithAnUnsignedGardaNiaFile()
+    {
+        var service = await Install(TestSupport.MakePackageFolder("2.0.0.0"));
+        service.SetCurrentVersion("2.0.0.0");
+        string package = TestSupport.MakePackageFolder("2.1.0.0", "3wavesghost.exe");
+        File.WriteAllText(Path.Combine(package, "version_history.xml"), "<VersionHistory><Versions><VersionInfo><Version>2.1.0.0</Version>" +
+            "<ChangedFiles><string>3wavesghost.exe</string></ChangedFiles><RequiredVersions><string>2.0.0.0</string></RequiredVersions></VersionInfo></Versions></VersionHistory>");
+
+        var texts = new List<string>();
+        bool updated = await TestSupport.OnUiThread(async () =>
+        {
+            using var answerer = new TestSupport.MessageBoxAnswerer("OK");
+            bool result = await service.UpdateApplication(package);
+            texts.AddRange(answerer.Texts);
+            return result;
+        });
+
+        Assert.False(updated);
+        Assert.Contains(texts, t => t.StartsWith("Signature Error"));
+        Assert.False(File.Exists(Path.Combine(_installDir, "3wavesghost.exe")));
+        Assert.Equal("2.0.0.0", VersionManager.DetectInstalledVersion(_installDir, true));
     }
 
     [Fact]
