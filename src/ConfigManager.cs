@@ -134,7 +134,7 @@ public class ConfigManager
 	{
 		// The file lives beside the executable, so the process needs write access to that folder
 		// or saves fail silently.
-		_configFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "software_manager_config.json");
+		_configFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigFileName);
 		_config = LoadConfig();
 	}
 
@@ -254,7 +254,7 @@ public class ConfigManager
 	{
 		try
 		{
-			using RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("Software\\VALTALIN");
+			using RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(RegistryKeyPath);
 			if (registryKey == null)
 			{
 				return;
@@ -283,7 +283,7 @@ public class ConfigManager
 	{
 		try
 		{
-			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\VALTALIN");
+			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyPath);
 			return registryKey?.GetValue("InstallPath") as string;
 		}
 		catch
@@ -296,7 +296,7 @@ public class ConfigManager
 	{
 		try
 		{
-			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\VALTALIN");
+			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(RegistryKeyPath);
 			return registryKey?.GetValue("CurrentVersion") as string;
 		}
 		catch
