@@ -334,27 +334,26 @@ public class ConfigManager
 
 	private SoftwareManagerConfig MigrateConfig(SoftwareManagerConfig config)
 	{
-		bool flag = false;
+		bool migrated = false;
 		// Matched whole and case-insensitively, with and without a trailing slash; any other
 		// address, even on these hosts, is kept.
-		string[] array = new string[4] { "https://legacy-updates.example/updates/", "https://legacy-updates.example/updates", "https://installer-site.example/Installer/", "https://installer-site.example/Installer" };
-		string text = "https://publisher-site.example/Publisher/";
+		string[] legacyUpdateUrls = new string[4] { "https://legacy-updates.example/updates/", "https://legacy-updates.example/updates", "https://installer-site.example/Installer/", "https://installer-site.example/Installer" };
+		string currentUpdateUrl = "https://publisher-site.example/Publisher/";
 		if (!string.IsNullOrEmpty(config.UpdateUrl))
 		{
-			string[] array2 = array;
-			foreach (string text2 in array2)
+			foreach (string legacyUpdateUrl in legacyUpdateUrls)
 			{
-				if (config.UpdateUrl.Equals(text2, StringComparison.OrdinalIgnoreCase))
+				if (config.UpdateUrl.Equals(legacyUpdateUrl, StringComparison.OrdinalIgnoreCase))
 				{
-					Console.WriteLine("Migrating UpdateUrl from " + config.UpdateUrl + " to " + text);
-					config.UpdateUrl = text;
-					flag = true;
+					Console.WriteLine("Migrating UpdateUrl from " + config.UpdateUrl + " to " + currentUpdateUrl);
+					config.UpdateUrl = currentUpdateUrl;
+					migrated = true;
 					break;
 				}
 			}
 		}
 		// Writes only when something changed, so a plain load never creates or touches the file.
-		if (flag)
+		if (migrated)
 		{
 			try
 			{
