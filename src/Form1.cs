@@ -724,8 +724,8 @@ namespace _cyneTia
                     PopulateAvailableVersions();
                     break;
                 case 3:
-                    string productName1 = _configManager.GetProductDisplayName(_isOnlineProduct);
-                    lblUninstallWarning.Text = $"Warning: This will remove {productName1} v{_currentVersion} from your computer. This action cannot be undone.";
+                    string productName = _configManager.GetProductDisplayName(_isOnlineProduct);
+                    lblUninstallWarning.Text = $"Warning: This will remove {productName} v{_currentVersion} from your computer. This action cannot be undone.";
                     break;
             }
         }
@@ -985,10 +985,10 @@ namespace _cyneTia
 
             ResetDragDropPanels();
 
-            string productName2 = _configManager.GetProductDisplayName(isOnline);
+            string productName = _configManager.GetProductDisplayName(isOnline);
             lblStatus.Text = _isInstalled
-                ? $"Managing {productName2} v{_currentVersion}"
-                : $"{productName2} is not installed";
+                ? $"Managing {productName} v{_currentVersion}"
+                : $"{productName} is not installed";
         }
 
         private void ResetDragDropPanels()
@@ -1281,11 +1281,11 @@ namespace _cyneTia
                     return;
                 }
 
-                string selectedVersionNumber = _availableVersions[cmbVersions.SelectedIndex];
-                AddLogMessageInternal($"[DIAG] Selected folder: {selectedVersionNumber}", InstallerService.LogLevel.Info);
+                string selectedBackupFolder = _availableVersions[cmbVersions.SelectedIndex];
+                AddLogMessageInternal($"[DIAG] Selected folder: {selectedBackupFolder}", InstallerService.LogLevel.Info);
                 Application.DoEvents();
-                bool isPreRevertBackup = selectedVersionNumber.Contains("_PR_") || selectedVersionNumber.Contains("_prerevert_");
-                string versionNumber = selectedVersionNumber.Split('_')[0];
+                bool isPreRevertBackup = selectedBackupFolder.Contains("_PR_") || selectedBackupFolder.Contains("_prerevert_");
+                string versionNumber = selectedBackupFolder.Split('_')[0];
                 string backupType = isPreRevertBackup ? "pre-revert backup" : "version";
                 AddLogMessageInternal($"[DIAG] About to show confirm dialog for {backupType} {versionNumber}", InstallerService.LogLevel.Info);
                 Application.DoEvents();
@@ -1310,7 +1310,7 @@ namespace _cyneTia
                 Application.DoEvents();
 
                 // The full backup folder name is passed, not the display text.
-                bool success = await _installerService.RevertToVersion(selectedVersionNumber);
+                bool success = await _installerService.RevertToVersion(selectedBackupFolder);
 
                 AddLogMessageInternal($"[DIAG] RevertToVersion returned: {success}", InstallerService.LogLevel.Info);
                 Application.DoEvents();
