@@ -2129,9 +2129,9 @@ namespace _cyneTia
                 if (!File.Exists(newSmPath))
                 {
                     // Check for nested folder
-                    string[] dirs = Directory.GetFiles(extractedPackagePath, "cyneTia.exe", System.IO.SearchOption.AllDirectories);
-                    if (dirs.Length > 0)
-                        newSmPath = dirs[0];
+                    string[] nestedSmPaths = Directory.GetFiles(extractedPackagePath, "cyneTia.exe", System.IO.SearchOption.AllDirectories);
+                    if (nestedSmPaths.Length > 0)
+                        newSmPath = nestedSmPaths[0];
                 }
 
                 if (!File.Exists(newSmPath))
@@ -2358,11 +2358,10 @@ namespace _cyneTia
                     {
                         if (fontFile.EndsWith(".ttf") || fontFile.EndsWith(".otf"))
                         {
-                            var fileName = fontFile;
-                            if (!string.IsNullOrEmpty(fileName))
+                            if (!string.IsNullOrEmpty(fontFile))
                             {
                                 using (Stream fontStream = Assembly.GetExecutingAssembly()
-                                    .GetManifestResourceStream("_cyneTia." + fileName))
+                                    .GetManifestResourceStream("_cyneTia." + fontFile))
                                 {
                                     using (MemoryStream memoryStream = new MemoryStream())
                                     {
