@@ -228,7 +228,6 @@ namespace _cyneTia
             if (control.Tag != null)
             {
                 string tag = control.Tag.ToString();
-                FontFamily fontFamily = null;
 
                 // Map tags to font indices
                 int fontIndex = GetFontFamilyIndexByTag(tag);
@@ -237,10 +236,9 @@ namespace _cyneTia
                 // tag can pick a different family than its position in the array suggests.
                 if (fontIndex >= 0 && fontIndex < _privateFontCollection.Families.Length)
                 {
-                    fontFamily = _privateFontCollection.Families[fontIndex];
                     // A new Font is created per tagged control; size and style carry over from the
                     // designer font.
-                    control.Font = new Font(fontFamily, control.Font.Size, control.Font.Style);
+                    control.Font = new Font(_privateFontCollection.Families[fontIndex], control.Font.Size, control.Font.Style);
                 }
             }
 
