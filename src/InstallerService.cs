@@ -450,7 +450,7 @@ namespace _cyneTia
                 // is not significantly different (avoids downgrades from metadata issues)
                 string detectedVersion = VersionManager.DetectPackageVersion(sourceDir, null, null);
                         
-                if (!string.IsNullOrEmpty(detectedVersion) && detectedVersion != "1.0.0.0")
+                if (!string.IsNullOrEmpty(detectedVersion) && detectedVersion != VersionManager.NotDetected)
                 {
                     _currentVersion = detectedVersion;
                 }
@@ -723,12 +723,12 @@ namespace _cyneTia
                 string targetVersion = VersionManager.DetectPackageVersion(updatePackagePath, "Update", _currentVersion);
                 
                 // If version detection fails, try a second time without passing the current version
-                if (string.IsNullOrEmpty(targetVersion) || targetVersion == "1.0.0.0")
+                if (string.IsNullOrEmpty(targetVersion) || targetVersion == VersionManager.NotDetected)
                 {
                     targetVersion = VersionManager.DetectPackageVersion(updatePackagePath, null, null);
                     
                     // If still not detected, ask the user whether to continue
-                    if (string.IsNullOrEmpty(targetVersion) || targetVersion == "1.0.0.0")
+                    if (string.IsNullOrEmpty(targetVersion) || targetVersion == VersionManager.NotDetected)
                     {
                         if (MessageBox.Show("Could not detect the version of the update package. Continue anyway?", 
                             "Version Detection Failed", 

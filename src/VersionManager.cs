@@ -11,7 +11,7 @@ public static class VersionManager
 {
     private const string UninstallKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
 
-    private const string NotDetected = "1.0.0.0";
+    public const string NotDetected = "1.0.0.0";
 
     // The same names as ConfigManager.GetProductExeName and GetProductDisplayName.
     private static string ProductExeName(bool isOnline) => isOnline ? "valtaLinSoftware.exe" : "valtaLinGhost.exe";
