@@ -14,7 +14,7 @@ public class ConfigManager
 {
 	private const string ConfigFileName = "software_manager_config.json";
 
-	private const string RegistryKeyPath = "Software\\VALTALIN";
+	public const string RegistryKeyPath = "Software\\VALTALIN";
 
 	private readonly string _configFilePath;
 

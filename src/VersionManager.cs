@@ -118,7 +118,7 @@ public static class VersionManager
             if (removeUserData)
             {
                 // The key ConfigManager.WriteRegistrySettings keeps.
-                Registry.CurrentUser.DeleteSubKeyTree("Software\\VALTALIN", false);
+                Registry.CurrentUser.DeleteSubKeyTree(ConfigManager.RegistryKeyPath, false);
             }
             Console.WriteLine($"Unregistered {ProductDisplayName(isOnlineMode)}");
         }
